@@ -70,6 +70,7 @@ namespace Rise.INF
         private string _thisVersion = "1.0";
         private bool _isConnected = false;
         private UTState _utState = new UTState();
+        private string _deviceIP = "192.168.3.12";
 
         /// <summary>
         /// 获取接口版本
@@ -85,6 +86,11 @@ namespace Rise.INF
         /// 获取工控机状态
         /// </summary>
         public UTState P_UTState { get { return _utState; } }
+
+        /// <summary>
+        /// 获取或设置工控机IP
+        /// </summary>
+        public string P_DeviceIP { get { return _deviceIP; } set { _deviceIP = value; } }
 
         private TcpClient m_TCP1;                       //工作控制,及数据通信
         private TcpClient m_TCP2;                       //用于获取当前状态包
@@ -303,8 +309,8 @@ namespace Rise.INF
             if (m_IsConnTCP1)
                 return true;
             // Port 2000 carries commands and waveforms. Port 2001 carries status packets.
-            m_TCP1 = TimeOutSocket.TryConnect("192.168.3.12", 2000, 3000, flag);
-            m_TCP2 = TimeOutSocket.TryConnect("192.168.3.12", 2001, 1000, flag);
+            m_TCP1 = TimeOutSocket.TryConnect(_deviceIP, 2000, 3000, flag);
+            m_TCP2 = TimeOutSocket.TryConnect(_deviceIP, 2001, 1000, flag);
             if (m_TCP1 == null)
                 return false;
 
@@ -832,6 +838,8 @@ namespace Rise.INF
         {
             //在工作之前先做初始化
             ClearData();
+            // Reset before the start command, so the first packet that arrives counts as 1.
+            m_PackCount = 0;
 
             byte[] cmd = UTTools.SetData(WRITE_UT, 3, 0, 0, null);
 
@@ -843,7 +851,6 @@ namespace Rise.INF
             // Set only after the start command is sent successfully.
             m_IsStartWorking = true;
 
-            m_PackCount = 0;
             return 0;
         }
 
