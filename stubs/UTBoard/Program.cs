@@ -2,7 +2,6 @@
 // 在127.0.0.1的2000端口收指令、发波形，在2001端口发状态包，只做UTInterface用到的那一侧协议。
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,7 +17,7 @@ namespace Rise.INF.Stubs
         static readonly bool[] m_Enable = new bool[CH_COUNT];     //通道使能（指令9）
         static readonly double[] m_Gain = new double[CH_COUNT];   //通道增益dB（指令15第一个点）
         static volatile bool m_IsWorking;                        //指令3开始，指令4停止
-        static int m_Made, m_Sent;
+        static int m_Sent;                                       //已发包数，也是包号
         static readonly Stopwatch m_Clock = Stopwatch.StartNew();
 
         static void Main()
@@ -109,16 +108,15 @@ namespace Rise.INF.Stubs
                         pack[4] = (byte)ch;
                         Buffer.BlockCopy(BitConverter.GetBytes(-frame * 2), 0, pack, 8, 4);
                         Buffer.BlockCopy(BitConverter.GetBytes(frame), 0, pack, 12, 4);
-                        Buffer.BlockCopy(BitConverter.GetBytes(++m_Made), 0, pack, 16, 4);
-                        double peak = Math.Min(255, Math.Round(2.55 * Math.Pow(10, m_Gain[ch] / 20)));
-                        int at = PACK_HEAD_SIZE + m_DataSize[ch] / 2;
+                        Buffer.BlockCopy(BitConverter.GetBytes(++m_Sent), 0, pack, 16, 4);
                         if (m_DataSize[ch] > 2)
                         {
+                            double peak = Math.Min(255, Math.Round(2.55 * Math.Pow(10, m_Gain[ch] / 20)));
+                            int at = PACK_HEAD_SIZE + m_DataSize[ch] / 2;
                             pack[at] = (byte)peak;
                             pack[at - 1] = pack[at + 1] = (byte)(peak / 2);
                         }
                         s.Send(pack);
-                        m_Sent++;
                         Thread.Sleep(1);
                     }
                 }
@@ -143,7 +141,7 @@ namespace Rise.INF.Stubs
                         {
                             byte[] state = new byte[24];
                             Buffer.BlockCopy(BitConverter.GetBytes((uint)m_Clock.Elapsed.TotalSeconds), 0, state, 4, 4);
-                            Buffer.BlockCopy(BitConverter.GetBytes(m_Made), 0, state, 8, 4);
+                            Buffer.BlockCopy(BitConverter.GetBytes(m_Sent), 0, state, 8, 4);
                             Buffer.BlockCopy(BitConverter.GetBytes(m_Sent), 0, state, 12, 4);
                             s.Send(state);
                             Thread.Sleep(1000);
