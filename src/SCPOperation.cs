@@ -5,8 +5,8 @@ using System.IO;
 namespace Rise.INF
 {
     /// <summary>
-    /// Wraps one ScpClient. Put and Get each connect before the transfer and disconnect after it
-    /// succeeds.
+    /// Wraps one ScpClient. Put and Get each connect before the transfer and disconnect after it,
+    /// whether it succeeds or fails.
     /// </summary>
     public class SCPOperation
     {
@@ -89,6 +89,7 @@ namespace Rise.INF
             }
             catch (Exception ex)
             {
+                Disconnect();
                 throw new Exception(string.Format("SFTP文件上传失败，原因：{0}", ex.Message));
             }
         }
@@ -108,6 +109,7 @@ namespace Rise.INF
             }
             catch (Exception ex)
             {
+                Disconnect();
                 throw new Exception(string.Format("SFTP文件获取失败，原因：{0}", ex.Message));
             }
         }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Threading;
 using System.Collections.Concurrent;
+using System.Globalization;
 
 namespace Rise.INF
 {
@@ -185,10 +186,11 @@ namespace Rise.INF
                         revBytes = m_TCP1.Client.Receive(m_revBuf, revAllBytes, m_packSize - revAllBytes, SocketFlags.None);
                         revAllBytes += revBytes;
                         // A zero-byte receive means the peer closed the connection. The thread
-                        // marks itself disconnected and ends.
+                        // marks itself disconnected and ends, so the next OpenDevice reconnects.
                         if (revBytes < 1)
                         {
                             _isConnected = false;
+                            m_IsConnTCP1 = false;
                             return;
                         }
                     }
@@ -214,7 +216,9 @@ namespace Rise.INF
                 catch (Exception)
                 {
                     // Any exception, including the socket being closed by CloseDevice, ends the
-                    // receive thread without notice.
+                    // receive thread and marks it disconnected, as a closed connection does.
+                    _isConnected = false;
+                    m_IsConnTCP1 = false;
                     return;
                 }
             }
@@ -260,6 +264,7 @@ namespace Rise.INF
                 }
                 catch
                 {
+                    _isConnected = false;
                     return;
                 }
             }
@@ -314,7 +319,7 @@ namespace Rise.INF
             if (m_TCP1 == null)
                 return false;
 
-            if (m_TCP2.Connected)
+            if (m_TCP1.Connected && m_TCP2.Connected)
             {
                 m_IsConnTCP2 = true;
                 m_threadTCP2 = new Thread(new ThreadStart(threadTCP2));
@@ -339,6 +344,7 @@ namespace Rise.INF
                 return true;
             }
 
+            m_TCP2.Close();
             return false;
 
         }
@@ -473,8 +479,8 @@ namespace Rise.INF
         {
             Console.WriteLine("deley CH: " + channelNumber.ToString()+"time: "+delayTime.ToString());
             Console.WriteLine();
-            // Accepted range is [0,16383].
-            if (delayTime < 0 || delayTime > 16383)
+            // Accepted range is [0,655.35], the most that the UInt16 in 0.01 us can hold.
+            if (delayTime < 0 || delayTime > 655.35)
             {
                 return -6;
             }
@@ -574,10 +580,12 @@ namespace Rise.INF
                     }
 
                     TGCCurve curve = new TGCCurve();
-                    // "1.5,10" gives Time 150 (0.01 us) and Gain 10. double.Parse throws on
-                    // non-numeric text.
-                    curve.Time = double.Parse(point[0].Trim()) * 100;       //unit is [0.01us]
-                    curve.Gain = double.Parse(point[1].Trim());
+                    // "1.5,10" gives Time 150 (0.01 us) and Gain 10, whatever the locale.
+                    // Non-numeric text is a malformed point.
+                    if (!double.TryParse(point[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out curve.Time)
+                        || !double.TryParse(point[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out curve.Gain))
+                        return -2;
+                    curve.Time = curve.Time * 100;       //unit is [0.01us]
 
                     m_listTGCCurve[channelNumber].Add(curve);
                 }

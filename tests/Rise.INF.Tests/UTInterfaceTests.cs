@@ -74,6 +74,7 @@ namespace Rise.INF.Tests
                 Assert.Equal(-6, ut.SetChDataSize(0, 30));
                 Assert.Equal(-6, ut.SetChFilter(0, 3));
                 Assert.Equal(-6, ut.SetChDelay(0, -1));
+                Assert.Equal(-6, ut.SetChDelay(0, 700));
 
                 Assert.Equal(0, ut.StartWork());
                 Assert.Equal(-5, ut.SetTriggerMode(1));
@@ -145,9 +146,10 @@ namespace Rise.INF.Tests
         [Fact]
         public void TestModeAndExitRun_SendTheirCommands()
         {
+            UTInterface ut;
             using (var board = new Board())
             {
-                var ut = Board.Open();
+                ut = Board.Open();
                 Assert.Equal(0, ut.SetTestMode(1));
                 Assert.Equal(0, ut.SetTestMode(0));
                 Assert.Equal(0, ut.ExitRun());
@@ -156,6 +158,14 @@ namespace Rise.INF.Tests
                 Assert.Single(board.Sent(35));
                 Assert.Single(board.Sent(32));
                 Assert.True(board.Exited);
+            }
+            // After the board's program has ended, a new open connects to it again.
+            Board.Until(() => !ut.GetConnected());
+            using (var board = new Board())
+            {
+                Assert.True(ut.OpenDevice(true));
+                Assert.Equal(0, ut.SetTestMode(1));
+                Assert.Single(board.Sent(36));
                 ut.CloseDevice();
             }
         }
