@@ -976,7 +976,7 @@ namespace Rise.INF
             // pass starting from gmin.
             m_isStart = true;
             if(dir == -1)
-                m_threadAutoGain = new Thread(new ThreadStart(this.threadAutoGain_2dB));
+                m_threadAutoGain = new Thread(new ThreadStart(this.threadAutoGain_Sub2dB));
             else
                 m_threadAutoGain = new Thread(new ThreadStart(this.threadAutoGain_Add2dB));
             m_threadAutoGain.Start();
@@ -999,21 +999,21 @@ namespace Rise.INF
         /// <summary>
         /// 自动增益调值(负向240)（线程）
         /// </summary>
-        private void threadAutoGain_2dB()
+        private void threadAutoGain_Sub2dB()
         {
             double g;
-            double g_Grec, g_r;
-            double A_old = 0, g_old = 0;
+            double A_real, A_diff;
+            double g_old = 0, Grec_old = 0;
             double A_Need_r;
             double refAmp;
             string TestInfo = "";
             // 20 steps of 0.1 dB make each round 2 dB. This count also sets the number of
             // interpolated rows.
-            int cPackSize = PACK_HEAD_SIZE;               //反向调节2dB
+            int cSteps = PACK_HEAD_SIZE;               //反向调节2dB
             string logFile = "";
             bool reachedLimit = false;
 
-            _Grec = g = g_Grec = System.Math.Round(m_gmax, 1);
+            _Grec = g = A_real = System.Math.Round(m_gmax, 1);
             logFile = "ad8338_" + m_AutoGain_ch.ToString() + ".txt";
             // Removes the previous correction file. File.Delete does not throw if the file is
             // missing.
@@ -1026,37 +1026,37 @@ namespace Rise.INF
             Thread.Sleep(1000);
 
             refAmp = System.Math.Round(this._Amp_RealTime, 1);
-            int flag = 0;
+            int cStepTotal = 0;
             while (m_isStart)
             {
                 #region 获取最高增益粗校正值
                 System.Console.Write("\n记录增益：" + _Grec.ToString() + " 校正增益：" + g.ToString());
                 TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", _Grec, g, g - _Grec);
                 SaveCorrectGain(logFile + "_2B.txt", TestInfo, true);				//记录校正过程
-                if (flag == 0)
+                if (cStepTotal == 0)
                     SaveCorrectGain(logFile, TestInfo, true);
                 else
                 {
                     // Writes 20 rows linearly between the previous and new corrected gain. For
-                    // example, g_old 60, A_old 60 and g 57.6 give a first row of 59.9, 59.88,
+                    // example, Grec_old 60, g_old 60 and g 57.6 give a first row of 59.9, 59.88,
                     // -0.02.
-                    double dIncre = (A_old - g)/cPackSize;
-                    for (long i = 1; i < cPackSize + 1; i++)
+                    double dIncre = (g_old - g)/cSteps;
+                    for (long i = 1; i < cSteps + 1; i++)
                     {
-                        TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", g_old - i*0.1, A_old - i*dIncre, A_old - i*dIncre - (g_old - i*0.1));
+                        TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", Grec_old - i*0.1, g_old - i*dIncre, g_old - i*dIncre - (Grec_old - i*0.1));
                         SaveCorrectGain(logFile, TestInfo, true);
                     }
                     
                 }
-                flag += cPackSize;
+                cStepTotal += cSteps;
 
-                A_old = g;
-                g_old = _Grec;
+                g_old = g;
+                Grec_old = _Grec;
 
-                _Grec = System.Math.Round(_Grec - 0.1*cPackSize, 1);
+                _Grec = System.Math.Round(_Grec - 0.1*cSteps, 1);
                 // The target amplitude falls by 2 dB per round. For example, refAmp 90 after one
                 // round gives 90*10^(-2/20) = 71.5.
-                A_Need_r = System.Math.Round(refAmp * System.Math.Pow(10, (-0.1 * flag) / 20), 1);
+                A_Need_r = System.Math.Round(refAmp * System.Math.Pow(10, (-0.1 * cStepTotal) / 20), 1);
                 System.Console.Write("\t理论A：" + A_Need_r.ToString());
 
                 //当理想获取的波幅低格时跳出否则会死循环
@@ -1066,31 +1066,31 @@ namespace Rise.INF
                 }
                 #endregion
 				             
-                bool flag2 = false;
+                bool firstTryDone = false;
                 while (m_isStart)
                 {
                     #region 获取粗增益值
-                    if (!flag2)
+                    if (!firstTryDone)
                     {
                         // The first try of each round lowers the last corrected gain by 2 dB.
-                        g = System.Math.Round(g - 0.1*cPackSize, 2);         //反向，减少增益
-                        flag2 = true;
+                        g = System.Math.Round(g - 0.1*cSteps, 2);         //反向，减少增益
+                        firstTryDone = true;
                     }
 
                     SetChGain(m_AutoGain_ch, g);
                     // Waits 300 ms after each gain change before reading the amplitude.
                     System.Threading.Thread.Sleep(300);
-                    g_Grec = System.Math.Round(this._Amp_RealTime, 1);  
-                    g_r = System.Math.Round(g_Grec - A_Need_r, 1);
+                    A_real = System.Math.Round(this._Amp_RealTime, 1);  
+                    A_diff = System.Math.Round(A_real - A_Need_r, 1);
                     //如果波幅差小于1dB就退出自动校正过程
-                    if (g_r >= 0 && g_r <= m_lim_a)
+                    if (A_diff >= 0 && A_diff <= m_lim_a)
                     {
                         break;
                     }
-                    if (g_r < 0)  //小于则应该增大增益
+                    if (A_diff < 0)  //小于则应该增大增益
                         g = System.Math.Round(g + m_inc_g , 2);      //反向，增大增益
 
-                    if (g_r > m_lim_a)  //波幅高于设定值
+                    if (A_diff > m_lim_a)  //波幅高于设定值
                         g = System.Math.Round(g - m_inc_g, 2);      //反向，减少增益
 
                     if (g <= m_gmin)
@@ -1106,15 +1106,15 @@ namespace Rise.INF
                     break;
             }
 
-            // Fills the remaining range down to gmin in 0.1 dB rows. For example, g_old 10.0 and
+            // Fills the remaining range down to gmin in 0.1 dB rows. For example, Grec_old 10.0 and
             // gmin 0 give n2 = 100 and rows i = 1..99.
             if (g <= m_gmin || _Grec <= m_gmin)         //补余未细校正的范围
             {
-                long n2 = (long)((g_old - m_gmin) * 10);
-                double dIncre = (A_old - m_gmin) / n2;
+                long n2 = (long)((Grec_old - m_gmin) * 10);
+                double dIncre = (g_old - m_gmin) / n2;
                 for (long i = 1; i < n2; i++)
                 {
-                    TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", g_old - i * 0.1, A_old - i * dIncre, A_old - i * dIncre - (g_old - i * 0.1));
+                    TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", Grec_old - i * 0.1, g_old - i * dIncre, g_old - i * dIncre - (Grec_old - i * 0.1));
                     SaveCorrectGain(logFile, TestInfo, true);
                 }
             }
@@ -1125,8 +1125,8 @@ namespace Rise.INF
         private void threadAutoGain_Add2dB()
         {
             double g;
-            double g_Grec, g_r;
-            double A_old = 0, g_old = 0;
+            double A_real, A_diff;
+            double g_old = 0, Grec_old = 0;
             double A_Need_r;
             double refAmp;
             string TestInfo = "";
@@ -1135,42 +1135,42 @@ namespace Rise.INF
 
             logFile = "ad8338_" + m_AutoGain_ch.ToString() + ".txt";
             // Starts at gmin with about 10% amplitude and raises the gain 2 dB per round.
-            _Grec = g = g_Grec = System.Math.Round(m_gmin, 1);
+            _Grec = g = A_real = System.Math.Round(m_gmin, 1);
 
             SetChGain(m_AutoGain_ch, g);
             MessageBox.Show("请调整探头位置，使波幅约为10%。请确保UT中的" + logFile + "文件已删除。 ^_^");
             Thread.Sleep(1000);
 
             refAmp = System.Math.Round(this._Amp_RealTime, 1);
-            int flag = 0;
+            int cStepTotal = 0;
             while (m_isStart)
             {
                 #region 获取最高增益粗校正值
                 System.Console.Write("\n记录增益：" + _Grec.ToString() + " 校正增益：" + g.ToString());
                 TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", _Grec, g, g - _Grec);
                 SaveCorrectGain(logFile + "_2dB.txt", TestInfo, true);				//记录校正过程
-                if (flag == 0)
+                if (cStepTotal == 0)
                     SaveCorrectGain(logFile, TestInfo, true);
                 else
                 {
                     // Always writes 20 rows of 0.1 dB between the previous and new corrected gain.
-                    double dIncre = (g - A_old) / 20;
+                    double dIncre = (g - g_old) / 20;
                     for (long i = 1; i < 21; i++)
                     {
-                        TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", g_old + i * 0.1, A_old + i * dIncre, A_old + i * dIncre - (g_old + i * 0.1));
+                        TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", Grec_old + i * 0.1, g_old + i * dIncre, g_old + i * dIncre - (Grec_old + i * 0.1));
                         SaveCorrectGain(logFile, TestInfo, true);
                     }
 
                 }
-                flag += PACK_HEAD_SIZE;
+                cStepTotal += PACK_HEAD_SIZE;
 
-                A_old = g;
-                g_old = _Grec;
+                g_old = g;
+                Grec_old = _Grec;
 
                 _Grec = System.Math.Round(_Grec + 2, 1);
                 // The target rises 2 dB per round. For example, refAmp 10 gives 12.6 after one
                 // round.
-                A_Need_r = System.Math.Round(refAmp * System.Math.Pow(10, (0.1 * flag) / 20), 1);
+                A_Need_r = System.Math.Round(refAmp * System.Math.Pow(10, (0.1 * cStepTotal) / 20), 1);
                 System.Console.Write("\t理论A：" + A_Need_r.ToString());
 
                 //当理想获取的波幅高格时跳出否则会死循环
@@ -1180,30 +1180,30 @@ namespace Rise.INF
                 }
                 #endregion
 
-                bool flag2 = false;
+                bool firstTryDone = false;
                 while (m_isStart)
                 {
                     #region 获取粗增益值
-                    if (!flag2)
+                    if (!firstTryDone)
                     {
                         // Each round first tries the new nominal gain directly.
                         g = _Grec;                  //正向，增加增益
-                        flag2 = true;
+                        firstTryDone = true;
                     }
 
                     SetChGain(m_AutoGain_ch, g);
                     System.Threading.Thread.Sleep(300);
-                    g_Grec = System.Math.Round(this._Amp_RealTime, 1);
-                    g_r = System.Math.Round(g_Grec - A_Need_r, 1);
+                    A_real = System.Math.Round(this._Amp_RealTime, 1);
+                    A_diff = System.Math.Round(A_real - A_Need_r, 1);
                     //如果波幅差小于1dB就退出自动校正过程
-                    if (g_r >= 0 && g_r <= m_lim_a)
+                    if (A_diff >= 0 && A_diff <= m_lim_a)
                     {
                         break;
                     }
-                    if (g_r < 0)  //小于则应该增大增益
+                    if (A_diff < 0)  //小于则应该增大增益
                         g = System.Math.Round(g + m_inc_g, 2);      //增大增益
 
-                    if (g_r > m_lim_a)  //波幅高于设定值
+                    if (A_diff > m_lim_a)  //波幅高于设定值
                         g = System.Math.Round(g - m_inc_g, 2);      //减少增益
 
                     if (g >= m_gmax)
@@ -1221,11 +1221,11 @@ namespace Rise.INF
 
             if (g >= m_gmax || _Grec >= m_gmax)         //补余未细校正的范围
             {
-                long n2 = (long)((m_gmax - g_old) * 10);
-                double dIncre = (m_gmax - A_old) / n2;
+                long n2 = (long)((m_gmax - Grec_old) * 10);
+                double dIncre = (m_gmax - g_old) / n2;
                 for (long i = 1; i < n2; i++)
                 {
-                    TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", g_old + i * 0.1, A_old + i * dIncre, A_old + i * dIncre - (g_old + i * 0.1));
+                    TestInfo = string.Format("{0:F1}\t{1:F2}\t{2:F2}", Grec_old + i * 0.1, g_old + i * dIncre, g_old + i * dIncre - (Grec_old + i * 0.1));
                     SaveCorrectGain(logFile, TestInfo, true);
                 }
             }
@@ -1239,7 +1239,7 @@ namespace Rise.INF
         /// 保存一个数据
         /// </summary>
         /// <param name="info"></param>
-        private void SaveCorrectGain(string fileName, string info,bool flag)
+        private void SaveCorrectGain(string fileName, string info, bool newLine)
         {
             try
             {
@@ -1251,7 +1251,7 @@ namespace Rise.INF
                 // ASCII append. Relative names resolve against the current directory, and a failed
                 // write silently loses that row.
                 System.IO.StreamWriter sw = new System.IO.StreamWriter(fileName, true, System.Text.Encoding.ASCII);    //换行追加
-                if (flag)
+                if (newLine)
                     sw.WriteLine(info);
                 else
                     sw.Write(info);
