@@ -229,10 +229,10 @@ namespace Rise.INF
         /// </summary>
         private void threadTCP2()
         {
-            // The status packet is a fixed 24 bytes. CH_COUNT doubles as that size.
-            byte[] revBuf = new byte[CH_COUNT];
+            // The status packet is a fixed 24 bytes.
+            byte[] revBuf = new byte[24];
             int bytesRec, revAllBytes;
-            int size = CH_COUNT;
+            int size = 24;
             // The connected flag is raised only by the status thread, so it follows the status
             // link rather than the command link.
             _isConnected = true;
@@ -1009,7 +1009,7 @@ namespace Rise.INF
             string TestInfo = "";
             // 20 steps of 0.1 dB make each round 2 dB. This count also sets the number of
             // interpolated rows.
-            int cSteps = PACK_HEAD_SIZE;               //反向调节2dB
+            int cSteps = 20;                          //反向调节2dB
             string logFile = "";
             bool reachedLimit = false;
 
@@ -1162,7 +1162,7 @@ namespace Rise.INF
                     }
 
                 }
-                cStepTotal += PACK_HEAD_SIZE;
+                cStepTotal += 20;
 
                 g_old = g;
                 Grec_old = _Grec;
