@@ -255,11 +255,10 @@ namespace Rise.INF
 
                     //数据处理
                     _utState.ut_rev_fpga_err = BitConverter.ToUInt16(revBuf, 2);
-                    // Reading as Int32 and casting keeps the same bit pattern as reading UInt32.
-                    _utState.ut_time_from_start = (UInt32)BitConverter.ToInt32(revBuf, 4);
-                    _utState.ut_rev_fpga_count = (UInt32)BitConverter.ToInt32(revBuf, 8);
-                    _utState.ut_send_win_count = (UInt32)BitConverter.ToInt32(revBuf, 12);
-                    _utState.ut_data_err_count = (UInt32)BitConverter.ToInt32(revBuf, 16);
+                    _utState.ut_time_from_start = BitConverter.ToUInt32(revBuf, 4);
+                    _utState.ut_rev_fpga_count = BitConverter.ToUInt32(revBuf, 8);
+                    _utState.ut_send_win_count = BitConverter.ToUInt32(revBuf, 12);
+                    _utState.ut_data_err_count = BitConverter.ToUInt32(revBuf, 16);
                     _utState.ut_send_unfinished_count = BitConverter.ToUInt16(revBuf, 20);
                 }
                 catch
@@ -667,10 +666,6 @@ namespace Rise.INF
 
             byte[] totalBuf;
             totalBuf = buff.ToArray();
-            int T = totalBuf.Length;
-
-            int Test;
-            Test = UTTools.bytesToInt(totalBuf, 0);
 
             byte[] cmd;
             cmd = UTTools.SetData(WRITE_UT, 15, (byte)channelNumber, (short)(totalBuf.Count()), totalBuf);
@@ -1013,7 +1008,7 @@ namespace Rise.INF
             string logFile = "";
             bool reachedLimit = false;
 
-            _Grec = g = A_real = System.Math.Round(m_gmax, 1);
+            _Grec = g = System.Math.Round(m_gmax, 1);
             logFile = "ad8338_" + m_AutoGain_ch.ToString() + ".txt";
             // Removes the previous correction file. File.Delete does not throw if the file is
             // missing.
@@ -1135,7 +1130,7 @@ namespace Rise.INF
 
             logFile = "ad8338_" + m_AutoGain_ch.ToString() + ".txt";
             // Starts at gmin with about 10% amplitude and raises the gain 2 dB per round.
-            _Grec = g = A_real = System.Math.Round(m_gmin, 1);
+            _Grec = g = System.Math.Round(m_gmin, 1);
 
             SetChGain(m_AutoGain_ch, g);
             MessageBox.Show("请调整探头位置，使波幅约为10%。请确保UT中的" + logFile + "文件已删除。 ^_^");

@@ -36,13 +36,5 @@ namespace Rise.INF
         {
             return BitConverter.GetBytes(value);
         }
-
-        /// <summary>
-        /// 从offset处读出4字节int（小端）
-        /// </summary>
-        public static int bytesToInt(byte[] buf, int offset)
-        {
-            return BitConverter.ToInt32(buf, offset);
-        }
     }
 }
