@@ -472,7 +472,7 @@ namespace Rise.INF
         /// 设置时基起点-延时(单位:us)
         /// </summary>
         /// <param name="channelNumber">通道值[0,23]</param>
-        /// <param name="delayTime">延时值[0,655,35]</param>
+        /// <param name="delayTime">延时值[0,655.35]</param>
         /// <returns></returns>
         public int SetChDelay(int channelNumber, double delayTime)
         {
